@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Data.SqlClient;
+using System.Linq;
+using BLL;
+using DAL;
+using Model;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The business layer's jobs through BLL and DAL, against the SQL Server stand-in.
+    /// Each test works on ids of its own; 1 to 3 are the schema's seed rows.
+    /// </summary>
+    [Collection("Database")]
+    public class BllTests
+    {
+        [Fact]
+        public void SelectByKey()
+        {
+            Assert.Equal("Anna", Employee.TheInstance.Select(1).Single().FirstName);
+            Assert.Equal("Dahl", Employee.TheInstance.Select("2").Single().LastName);
+        }
+
+        [Fact]
+        public void SelectAll()
+        {
+            IList<EmployeeInfo> emps = Employee.TheInstance.Select();
+            Assert.Contains(emps, e => e.Id == 3 && e.FirstName == "Eva" && e.LastName == "Fors");
+        }
+
+        [Fact]
+        public void InsertOne()
+        {
+            Assert.Equal(1, Employee.TheInstance.Insert(new EmployeeInfo(30, "Ida", "Holm")));
+            Assert.Equal("Holm", Employee.TheInstance.Select(30).Single().LastName);
+        }
+
+        [Fact]
+        public void InsertBatchAddsTheFixedExtraEmployee()
+        {
+            List<EmployeeInfo> emps = new List<EmployeeInfo> { new EmployeeInfo(31, "Jon", "Ek"), new EmployeeInfo(32, "Kim", "Lund") };
+            Assert.Equal(3, Employee.TheInstance.Insert(emps));
+            Assert.Equal(3, emps.Count);
+            Assert.Equal("l_extra", Employee.TheInstance.Select(4).Single().LastName);
+            Assert.Single(Employee.TheInstance.Select(32));
+        }
+
+        [Fact]
+        public void UpdateOneAndBatch()
+        {
+            Employee.TheInstance.Insert(new EmployeeInfo(40, "a", "b"));
+            Employee.TheInstance.Insert(new EmployeeInfo(41, "c", "d"));
+
+            Assert.Equal(1, Employee.TheInstance.Update(new EmployeeInfo(40, "Moa", "Nord")));
+            Assert.Equal(2, Employee.TheInstance.Update(new List<EmployeeInfo> { new EmployeeInfo(40, "Olle", "Palm"), new EmployeeInfo(41, "Rut", "Sand") }));
+
+            Assert.Equal("Palm", Employee.TheInstance.Select(40).Single().LastName);
+            Assert.Equal("Rut", Employee.TheInstance.Select(41).Single().FirstName);
+        }
+
+        [Fact]
+        public void DeleteOneAndBatch()
+        {
+            EmployeeInfo a = new EmployeeInfo(50, "a", "b"), b = new EmployeeInfo(51, "c", "d"), c = new EmployeeInfo(52, "e", "f");
+            Employee.TheInstance.Insert(a);
+            Employee.TheInstance.Insert(b);
+            Employee.TheInstance.Insert(c);
+
+            Assert.Equal(1, Employee.TheInstance.Delete(a));
+            Assert.Equal(2, Employee.TheInstance.Delete(new List<EmployeeInfo> { b, c }));
+
+            Assert.DoesNotContain(Employee.TheInstance.Select(), e => e.Id >= 50 && e.Id <= 52);
+        }
+
+        [Fact]
+        public void InsertPeopleAddsTheFixedExtraPerson()
+        {
+            List<PersonInfo> people = new List<PersonInfo> { new PersonInfo("Tor", "Uhr") };
+            Assert.Equal(2, Person.TheInstance.Insert(people));
+            Assert.Equal(2, people.Count);
+            Assert.Equal(2, Count("SELECT COUNT(*) FROM Person WHERE LastName IN ('Uhr', 'l34')"));
+        }
+
+        [Fact]
+        public void BatchThatBreaksSavesNoneAndRethrows()
+        {
+            // 1 is a seed row, so the second record breaks the primary key after 60 is written.
+            List<EmployeeInfo> emps = new List<EmployeeInfo> { new EmployeeInfo(60, "Vera", "Wik"), new EmployeeInfo(1, "x", "y") };
+            Assert.Throws<SqlException>(() => Employee.TheInstance.Insert(emps));
+            Assert.Empty(Employee.TheInstance.Select(60));
+            Assert.Equal("Anna", Employee.TheInstance.Select(1).Single().FirstName);
+        }
+
+        [Fact]
+        public void KeysThatDoNotFitThePlaceholdersThrow()
+        {
+            Exception e = Assert.Throws<Exception>(() => Employee.TheInstance.Select("1", "2"));
+            Assert.Contains("SelectOne", e.Message);
+        }
+
+        private static int Count(string sql)
+        {
+            using (DbConnection conn = DbConnectionStore.TheInstance.GetConnection())
+            using (DbCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                return (int)cmd.ExecuteScalar();
+            }
+        }
+    }
+}
