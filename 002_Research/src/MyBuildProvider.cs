@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom;
+using System.IO;
 using System.Web;
 using System.Web.Compilation;
 using System.Diagnostics;
@@ -30,9 +31,8 @@ namespace Research
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.PreserveWhitespace = false;
-            // Loading by virtual path relies on the file being reachable from that path in the
-            // build environment.
-            doc.Load(filename);
+            using (TextReader reader = OpenReader())
+                doc.Load(reader);
 
             // Generate Methods
             XmlNodeList mappings = doc.SelectNodes("//object.mappings/object.mapping");
