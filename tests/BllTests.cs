@@ -39,13 +39,13 @@ namespace Tests
         }
 
         [Fact]
-        public void InsertBatchAddsTheFixedExtraEmployee()
+        public void InsertBatchSavesTheCallersEmployeesOnly()
         {
             List<EmployeeInfo> emps = new List<EmployeeInfo> { new EmployeeInfo(31, "Jon", "Ek"), new EmployeeInfo(32, "Kim", "Lund") };
-            Assert.Equal(3, Employee.TheInstance.Insert(emps));
-            Assert.Equal(3, emps.Count);
-            Assert.Equal("l_extra", Employee.TheInstance.Select(4).Single().LastName);
-            Assert.Single(Employee.TheInstance.Select(32));
+            Assert.Equal(2, Employee.TheInstance.Insert(emps));
+            Assert.Equal(2, emps.Count);
+            Assert.Empty(Employee.TheInstance.Select(4));
+            Assert.Equal(1, Employee.TheInstance.Insert(new List<EmployeeInfo> { new EmployeeInfo(33, "Lea", "Ro") }));
         }
 
         [Fact]
@@ -76,12 +76,12 @@ namespace Tests
         }
 
         [Fact]
-        public void InsertPeopleAddsTheFixedExtraPerson()
+        public void InsertPeopleSavesTheCallersPeopleOnly()
         {
             List<PersonInfo> people = new List<PersonInfo> { new PersonInfo("Tor", "Uhr") };
-            Assert.Equal(2, Person.TheInstance.Insert(people));
-            Assert.Equal(2, people.Count);
-            Assert.Equal(2, Count("SELECT COUNT(*) FROM Person WHERE LastName IN ('Uhr', 'l34')"));
+            Assert.Equal(1, Person.TheInstance.Insert(people));
+            Assert.Single(people);
+            Assert.Equal(1, Count("SELECT COUNT(*) FROM Person"));
         }
 
         [Fact]

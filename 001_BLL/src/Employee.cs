@@ -43,12 +43,6 @@ namespace BLL
 
         public override int Insert(IList<EmployeeInfo> emps)
         {
-            EmployeeInfo extra = new EmployeeInfo(4, "f_extra", "l_extra");
-            // Adds a fixed extra employee to the caller's own list, so the list grows by one and
-            // the returned count includes it. A read-only or fixed-size list throws here, before
-            // any transaction starts.
-            emps.Add(extra);
-
             return base.Insert(emps);
         }
 
