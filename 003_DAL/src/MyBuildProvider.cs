@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Web.Compilation;
 using System.CodeDom;
 using System.Diagnostics;
@@ -35,7 +36,8 @@ namespace DAL
             xmlDoc.PreserveWhitespace = false;
             // Uses the first namespace and for attributes of each mapping, so one file may add
             // several namespaces.
-            xmlDoc.Load(filename);
+            using (TextReader reader = OpenReader())
+                xmlDoc.Load(reader);
 
             foreach (XmlNode node in xmlDoc.SelectNodes("//object.mappings/object.mapping"))
             {
