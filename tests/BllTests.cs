@@ -101,6 +101,20 @@ namespace Tests
             Assert.Contains("SelectOne", e.Message);
         }
 
+        [Fact]
+        public void CachedCommandIsBoundToEachCallersConnectionAndTransaction()
+        {
+            using (DbConnection first = DbConnectionStore.TheInstance.GetConnection())
+            using (DbConnection second = DbConnectionStore.TheInstance.GetConnection())
+            using (DbTransaction trans = second.BeginTransaction())
+            {
+                DbCommandStore.TheInstance.PrepareCommand(first, null, " DeleteEmployee ");
+                DbCommand cmd = DbCommandStore.TheInstance.PrepareCommand(second, trans, " DeleteEmployee ");
+                Assert.Same(second, cmd.Connection);
+                Assert.Same(trans, cmd.Transaction);
+            }
+        }
+
         private static int Count(string sql)
         {
             using (DbConnection conn = DbConnectionStore.TheInstance.GetConnection())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -32,6 +33,13 @@ namespace Tests
 
             ObjectStore<EmployeeInfo>.Delete("myDB", new EmployeeInfo(70, null, null));
             Assert.Equal(0, ObjectStore<EmployeeInfo>.FetchData("myDB", "SELECT Id FROM Employee WHERE Id = 70").Rows.Count);
+        }
+
+        [Fact]
+        public void EachCallGetsItsOwnCopyOfTheCachedCommand()
+        {
+            DbCommand first = DbCommandStore.TheInstance.GetCommand("myDB", "UpdateEmployee");
+            Assert.NotSame(first, DbCommandStore.TheInstance.GetCommand("myDB", "UpdateEmployee"));
         }
 
         [Fact]

@@ -11,8 +11,8 @@ using System.Data.OracleClient;
 namespace Research
 {
     /// <summary>
-    /// Singleton that builds stored-procedure commands and caches them by command text for reuse
-    /// across calls.
+    /// Singleton that builds stored-procedure commands, caches them by command text and hands each
+    /// call its own copy.
     /// </summary>
     public class DbCommandStore
     {
@@ -36,13 +36,16 @@ namespace Research
         }
 
         /// <summary>
-        /// The cache lookup tests the trimmed text but reads and stores the untrimmed key, so text
-        /// with surrounding whitespace is never found and a second Add with the same key throws.
+        /// The cache is keyed by the text as given; each call gets a copy of the cached command, so
+        /// calls on other threads never share one.
         /// </summary>
         public DbCommand GetCommand(string cnHint, string cmdText)
         {
-            if (_commandCache.ContainsKey(cmdText.Trim()))
-                return _commandCache[cmdText];
+            lock (_commandCache)
+            {
+                if (_commandCache.ContainsKey(cmdText))
+                    return (DbCommand)((System.ICloneable)_commandCache[cmdText]).Clone();
+            }
 
             DbCommand cmd = null;
 
@@ -50,9 +53,9 @@ namespace Research
             DbProviderFactory factory = DbProviderFactories.GetFactory(css.ProviderName);
             cmd = factory.CreateCommand();
 
-            // A live connection is needed only while deriving parameters; the cached command keeps
-            // a reference to this connection after it is disposed, so callers must assign their
-            // own.
+            // A live connection is needed only while deriving parameters; the cached command and its
+            // copies keep a reference to this connection after it is disposed, so callers must
+            // assign their own.
             using (DbConnection cn = factory.CreateConnection())
             {
                 cn.ConnectionString = css.ConnectionString.Trim();
@@ -80,11 +83,12 @@ namespace Research
                         throw new System.NotSupportedException("We may consider other providers in the future. Please let us know.");
                 }
             }
-            // The dictionary is shared and unsynchronised, so concurrent requests can race on this
-            // Add.
-            _commandCache.Add(cmdText, cmd);
+            lock (_commandCache)
+            {
+                _commandCache[cmdText] = cmd;
+            }
 
-            return cmd;
+            return (DbCommand)((System.ICloneable)cmd).Clone();
         }
     }
 }

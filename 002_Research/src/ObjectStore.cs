@@ -171,8 +171,8 @@ namespace Research
 
             using (DbConnection cn = DbConnectionStore.TheInstance.GetConnection(cnHint))
             {
-                // The cached command is shared between calls, so its connection and parameter
-                // values are overwritten on every use.
+                // A copy of the cached command, so other calls never overwrite its connection and
+                // parameter values.
                 DbCommand cmd = DbCommandStore.TheInstance.GetCommand(cnHint, ci.CommandText);
                 cmd.Connection = cn;
 

@@ -9,8 +9,8 @@ using System.Data.OracleClient;
 namespace DAL
 {
     /// <summary>
-    /// Caches one prepared command per command text for the process lifetime, bound to the
-    /// connection and transaction of its first use.
+    /// Caches one prepared command per command text for the process lifetime and hands each caller
+    /// its own copy, bound to the caller's connection and transaction.
     /// </summary>
     public class DbCommandStore
     {
@@ -34,9 +34,16 @@ namespace DAL
         public DbCommand PrepareCommand(DbConnection conn, IDbTransaction trans, string cmdText)
         {
             DbCommand cmd = null;
-            // The check uses the trimmed text but the lookup and the Add use it untrimmed, so text
-            // with surrounding whitespace passes the check yet throws on lookup.
-            if (_commandCache.ContainsKey(cmdText.Trim())) return _commandCache[cmdText];//如果知道command在CommandCache中,则不需再设置参数列表与Command对象
+            lock (_commandCache)
+            {
+                if (_commandCache.ContainsKey(cmdText)) cmd = (DbCommand)((ICloneable)_commandCache[cmdText]).Clone();//如果知道command在CommandCache中,则不需再设置参数列表与Command对象
+            }
+            if (null != cmd)
+            {
+                cmd.Connection = conn;
+                cmd.Transaction = (DbTransaction)trans;
+                return cmd;
+            }
 
             #region 组织command
 
@@ -70,7 +77,10 @@ namespace DAL
             }
 
             //把command cache起来.每一个cmd只需要创建一次.以后可以直接调用.
-            _commandCache.Add(cmdText, cmd);
+            lock (_commandCache)
+            {
+                _commandCache[cmdText] = (DbCommand)((ICloneable)cmd).Clone();
+            }
 
             #endregion
 

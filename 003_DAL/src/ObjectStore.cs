@@ -35,13 +35,12 @@ namespace DAL
             //因为是nonquery,只做一次就可以了,所以把组织Command的事交给DbCommandStore处理.
             DbCommand cmd = DbCommandStore.TheInstance.PrepareCommand(conn, trans, cmdInfo.CommandText);
 
-            // A cached command may still hold an earlier connection; it is swapped only when that
-            // one is closed.
+            // PrepareCommand hands back the command bound to conn and trans, so neither check below
+            // changes it.
             if (cmd.Connection.State == ConnectionState.Closed) cmd.Connection = conn;
-            // An existing transaction on a cached command is left as is, even if trans differs.
             if (null == cmd.Transaction && null != trans) cmd.Transaction = (DbTransaction)trans;
 
-            // The same command is executed once per object with its parameter values overwritten
+            // This call's command is executed once per object with its parameter values overwritten
             // each time.
             foreach (T obj in objs)
             {
