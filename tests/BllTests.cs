@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Threading.Tasks;
 using BLL;
 using DAL;
 using Model;
@@ -99,6 +100,13 @@ namespace Tests
         {
             Exception e = Assert.Throws<Exception>(() => Employee.TheInstance.Select("1", "2"));
             Assert.Contains("SelectOne", e.Message);
+        }
+
+        [Fact]
+        public void ConcurrentSelectsGetTheirOwnRows()
+        {
+            string[] names = { "Anna", "Carl", "Eva" };
+            Parallel.For(0, 90, i => Assert.Equal(names[i % 3], Employee.TheInstance.Select(1 + i % 3).Single().FirstName));
         }
 
         [Fact]

@@ -15,20 +15,24 @@ namespace DAL
         private T _obj;
         private CommandInfo _cmdInfo;
         private U[] _keys = new U[0];
+        private readonly object _selectLock = new object();
 
         private Query() { }
 
         /// <summary>
-        /// One shared instance per T,U pair keeps per-call state in fields, so concurrent Select
-        /// calls can overwrite each other's _cmdInfo and _keys.
+        /// One shared instance per T,U pair keeps per-call state in fields, so Select runs one call
+        /// at a time.
         /// </summary>
         public static Query<T, U> TheInstance = new Query<T, U>();
 
         public IList<T> Select(string cmdName, params U[] key)
         {
-            // Must run first: it sets _type, _cmdInfo and _keys that GetCollection reads.
-            string cmdText = PrepareCommandText(cmdName, key);
-            return GetCollection(cmdText);
+            lock (_selectLock)
+            {
+                // Must run first: it sets _type, _cmdInfo and _keys that GetCollection reads.
+                string cmdText = PrepareCommandText(cmdName, key);
+                return GetCollection(cmdText);
+            }
         }
 
         /// <summary>
