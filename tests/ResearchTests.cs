@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Model;
 using Research;
@@ -40,6 +41,17 @@ namespace Tests
         {
             DbCommand first = DbCommandStore.TheInstance.GetCommand("myDB", "UpdateEmployee");
             Assert.NotSame(first, DbCommandStore.TheInstance.GetCommand("myDB", "UpdateEmployee"));
+        }
+
+        [Fact]
+        public void BothStoresFindTheMappingOfATypeWithItsOwnText()
+        {
+            Assert.Equal("Eva", ObjectStore<NamedEmployee>.Select("myDB", 3).FirstName);
+
+            Assert.Equal("Carl", DAL.Query<NamedEmployee, int>.TheInstance.Select("SelectOne", 2).Single().FirstName);
+            BLL.Employee.TheInstance.Insert(new EmployeeInfo(90, "Ulf", "Ek"));
+            using (DbConnection conn = DAL.DbConnectionStore.TheInstance.GetConnection())
+                Assert.Equal(1, DAL.ObjectStore<NamedEmployee>.TheInstance.ExecuteNonQuery(conn, null, new List<NamedEmployee> { new NamedEmployee { Id = 90 } }, "Delete"));
         }
 
         [Fact]
@@ -90,6 +102,18 @@ namespace Tests
                     server.Kill();
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// A mapped type whose ToString() is not its type name; NamedEmployee.xml maps it for both
+    /// stores.
+    /// </summary>
+    public class NamedEmployee : EmployeeInfo
+    {
+        public override string ToString()
+        {
+            return FirstName + " " + LastName;
         }
     }
 }

@@ -28,9 +28,8 @@ namespace Research
             string mappingFile = fullName[fullName.Length - 1] + ".xml";
 
             MappingStore ms = new MappingStore(mappingFile);
-            // Looks the mapping up by ToString(), which equals the namespace-qualified name only
-            // if T does not override ToString.
-            MappingInfo mi = ms.GetMappingInfo(obj.ToString());
+            // Looks the mapping up by the type's namespace-qualified name, as Execute does.
+            MappingInfo mi = ms.GetMappingInfo(type.ToString());
             CommandInfo ci = mi.Commands["Select"];
 
             DataTable dt = _fetchData(cnHint, ci.CommandText, keys);

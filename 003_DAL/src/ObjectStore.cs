@@ -27,9 +27,8 @@ namespace DAL
         public int ExecuteNonQuery(DbConnection conn, IDbTransaction trans, IList<T> objs, string cmdName)
         {
             int recordsAffected = 0;
-            // objs must be non-empty; the first item's ToString() chooses the mapping for the
-            // whole list.
-            MappingInfo mappingInfo = MappingStore.TheInstance.GetMappingInfo(objs[0].ToString());
+            // objs must be non-empty; the first item's type chooses the mapping for the whole list.
+            MappingInfo mappingInfo = MappingStore.TheInstance.GetMappingInfo(objs[0].GetType().ToString());
             CommandInfo cmdInfo = mappingInfo.Commands[cmdName];
 
             //因为是nonquery,只做一次就可以了,所以把组织Command的事交给DbCommandStore处理.

@@ -88,8 +88,8 @@ namespace DAL
         {
             //使用反射技术得到obj
             _type = typeof(T);
-            // The mapping file is "<type name>.xml" and the lookup key is the object's ToString(),
-            // so ToString must return "namespace.for".
+            // The mapping file is "<type name>.xml" and the lookup key is the type's full name,
+            // "namespace.for".
             _obj = (T)Activator.CreateInstance(_type);
 
             //加载Mapping文件
@@ -97,7 +97,7 @@ namespace DAL
             MappingStore mappingStore = new MappingStore(mappingFile);
 
 
-            MappingInfo mappingInfo = mappingStore.GetMappingInfo(_obj.ToString());
+            MappingInfo mappingInfo = mappingStore.GetMappingInfo(_type.ToString());
             _cmdInfo = mappingInfo.Commands[cmdName];
             _keys = key;
             //获取CommandText
