@@ -101,8 +101,8 @@ namespace Research
         public static DataTable FetchData(string cnHint, string cmdText)
         {
             using (DbConnection cn = DbConnectionStore.TheInstance.GetConnection(cnHint))
+            using (DbCommand cmd = DbCommandStore.TheInstance.GetCommand(cnHint))
             {
-                DbCommand cmd = DbCommandStore.TheInstance.GetCommand(cnHint);
                 cmd.CommandText = cmdText;
                 cmd.Connection = cn;
 
@@ -126,8 +126,8 @@ namespace Research
             bool isOracle = DbConnectionStore.TheInstance.GetConnectionStringSettings(cnHint).ProviderName == "System.Data.OracleClient";
 
             using (DbConnection cn = DbConnectionStore.TheInstance.GetConnection(cnHint))
+            using (DbCommand cmd = DbCommandStore.TheInstance.GetCommand(cnHint))
             {
-                DbCommand cmd = DbCommandStore.TheInstance.GetCommand(cnHint);
                 object[] markers = new object[keys.Length];
 
                 for (int i = 0; i < keys.Length; i++)

@@ -153,8 +153,8 @@ namespace DAL
         {
             //根据cmdText在connection上执行查询 放在dataTable里返回.
             using (DbConnection conn = DbConnectionStore.TheInstance.GetConnection())
+            using (DbCommand cmd = DbCommandStore.TheInstance.PrepareCommand())
             {
-                DbCommand cmd = DbCommandStore.TheInstance.PrepareCommand();
                 cmd.CommandText = cmdText;
                 cmd.Connection = conn;
                 if (null != _keys)
