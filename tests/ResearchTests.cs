@@ -48,7 +48,7 @@ namespace Tests
         {
             Assert.Equal("Eva", ObjectStore<NamedEmployee>.Select("myDB", 3).FirstName);
 
-            Assert.Equal("Carl", DAL.Query<NamedEmployee, int>.TheInstance.Select("SelectOne", 2).Single().FirstName);
+            Assert.Equal("Carl", DAL.Query<NamedEmployee, int>.TheInstance.Select("Select", 2).Single().FirstName);
             BLL.Employee.TheInstance.Insert(new EmployeeInfo(90, "Ulf", "Ek"));
             using (DbConnection conn = DAL.DbConnectionStore.TheInstance.GetConnection())
                 Assert.Equal(1, DAL.ObjectStore<NamedEmployee>.TheInstance.ExecuteNonQuery(conn, null, new List<NamedEmployee> { new NamedEmployee { Id = 90 } }, "Delete"));
