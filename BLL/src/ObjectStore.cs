@@ -48,9 +48,9 @@ namespace BLL
             lstObj.Add(obj);
 
             // Execute the query.
-            int rowNo = ExecuteNonQuery(lstObj, cmdName);
+            int recordsAffected = ExecuteNonQuery(lstObj, cmdName);
 
-            return rowNo;
+            return recordsAffected;
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace BLL
         /// </summary>
         private int ExecuteNonQuery(IList<T> objs, string cmdName)
         {
-            int rowNo = 0;
+            int recordsAffected = 0;
 
             using (DbConnection conn = DbConnectionStore.TheInstance.GetConnection())
             {
@@ -67,13 +67,13 @@ namespace BLL
                 {
                     try
                     {
-                        rowNo = DAL.ObjectStore<T>.TheInstance.ExecuteNonQuery(conn, trax, objs, cmdName);
+                        recordsAffected = DAL.ObjectStore<T>.TheInstance.ExecuteNonQuery(conn, trax, objs, cmdName);
 
                         // Commit only after the data layer returns for every record, so a failure
                         // midway never leaves part of the batch saved.
                         trax.Commit();
 
-                        return rowNo;
+                        return recordsAffected;
                     }
                     catch
                     {

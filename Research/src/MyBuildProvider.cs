@@ -44,15 +44,15 @@ namespace Research
                 string mappingFor = subDoc.DocumentElement.Attributes["for"].Value;
                 string mappingNamespace = subDoc.DocumentElement.Attributes["namespace"].Value;
 
-                CodeNamespace cn = new CodeNamespace(mappingNamespace);
-                ccu.Namespaces.Add(cn);
-                cn.Imports.Add(new CodeNamespaceImport("System"));
-                cn.Imports.Add(new CodeNamespaceImport("Research"));
+                CodeNamespace ns = new CodeNamespace(mappingNamespace);
+                ccu.Namespaces.Add(ns);
+                ns.Imports.Add(new CodeNamespaceImport("System"));
+                ns.Imports.Add(new CodeNamespaceImport("Research"));
 
                 // Generates a class named after the mapped type plus Store, such as CustomerStore,
                 // one per object.mapping.
-                CodeTypeDeclaration p = new CodeTypeDeclaration(mappingFor + "Store");
-                cn.Types.Add(p);
+                CodeTypeDeclaration storeClass = new CodeTypeDeclaration(mappingFor + "Store");
+                ns.Types.Add(storeClass);
 
                 XmlNodeList commands = subDoc.SelectNodes("//object.mapping/command");
                 foreach (XmlNode command in commands)
@@ -105,7 +105,7 @@ namespace Research
                             );
                     }
 
-                    p.Members.Add(m);
+                    storeClass.Members.Add(m);
                 }
             }
             // End of Methods
