@@ -15,30 +15,19 @@ namespace BLL
 
 		public IList<EmployeeInfo> Select(int key)
 		{
-            IList<EmployeeInfo> emps = Query<EmployeeInfo, int>.TheInstance.Select("SelectOne", new int[]{key});
-
-            return emps;
-
+            return Query<EmployeeInfo, int>.TheInstance.Select("SelectOne", new int[]{key});
 		}
 
 		public IList<EmployeeInfo> Select(params string[] key)
 		{
-            IList<EmployeeInfo> emps;
-
             // With no keys, an empty array is passed to the same "SelectOne" command.
-            emps = Query<EmployeeInfo, string>.TheInstance.Select("SelectOne", key);
-
-            return emps;
+            return Query<EmployeeInfo, string>.TheInstance.Select("SelectOne", key);
         }
 
         public IList<EmployeeInfo> Select()
         {
-            IList<EmployeeInfo> emps;
-
             // Passes an empty key array because "SelectAll" takes no parameters.
-            emps = Query<EmployeeInfo, int>.TheInstance.Select("SelectAll", new int[] { });
-
-            return emps;
+            return Query<EmployeeInfo, int>.TheInstance.Select("SelectAll", new int[] { });
         }
 
         public override int Insert(IList<EmployeeInfo> emps)

@@ -47,11 +47,9 @@ namespace Research
                     return (DbCommand)((System.ICloneable)_commandCache[cmdText]).Clone();
             }
 
-            DbCommand cmd = null;
-
             ConnectionStringSettings css = DbConnectionStore.TheInstance.GetConnectionStringSettings(cnHint);
             DbProviderFactory factory = DbProviderFactories.GetFactory(css.ProviderName);
-            cmd = factory.CreateCommand();
+            DbCommand cmd = factory.CreateCommand();
 
             // A live connection is needed only while deriving parameters; the cached command and its
             // copies keep a reference to this connection after it is disposed, so callers must
