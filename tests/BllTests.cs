@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The business layer's jobs through BLL and DAL, against the SQL Server stand-in.
+    /// The business layer through BLL and DAL, against the SQL Server stand-in.
     /// Each test works on ids of its own; 1 to 3 are the schema's seed rows.
     /// </summary>
     [Collection("Database")]
